@@ -50,7 +50,7 @@ namespace TalsaLor
         /// <summary>
         /// This is written as DisplayVersion. CompareVersions reads only the first three segments.
         /// </summary>
-        public static string Version { get { return "2.6.0"; } }
+        public static string Version { get { return PayloadInfo.AppVersion; } }
 
         /// <summary>
         /// User scope lives under LocalAppData\Programs. Machine scope lives under Program Files,
@@ -105,7 +105,7 @@ namespace TalsaLor
         }
 
         /// <summary>Empreinte SHA-256 attendue du programme embarqué.</summary>
-        private const string EmbeddedPayloadSha256 = "a96dda09141f0c0dec935b45457bcca0013ebf463d6ff286fa31f5b9ed625a8e";
+        private const string EmbeddedPayloadSha256 = PayloadInfo.AppSha256;
 
         /// <summary>Vérifie l'intégrité du payload embarqué : l'exe ne peut pas avoir été modifié.</summary>
         public static void VerifyPayload()
@@ -626,6 +626,13 @@ namespace TalsaLor
             void SetRelativePath([MarshalAs(UnmanagedType.LPWStr)] string path, uint reserved);
             void Resolve(IntPtr hwnd, uint flags);
             void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
+        }
+
+        /// <summary>Coclasse Shell Link de Windows, créée par CreateShortcut.</summary>
+        [ComImport]
+        [Guid("00021401-0000-0000-C000-000000000046")]
+        private class ShellLink
+        {
         }
     }
 }
