@@ -31,6 +31,7 @@ namespace TalsaLor.Tests
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
             Registry.CurrentUser.DeleteSubKeyTree(LegacyUninstallKey, false);
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
             {
@@ -61,6 +62,13 @@ namespace TalsaLor.Tests
             Installer.Register(InstallScope.User, dir);
             Assert.Equal(dir, Installer.FindInstalled(out scope));
             Assert.Equal(InstallScope.User, scope);
+
+            // Copie pour tous les utilisateurs : clé sous HKLM
+            Registry.CurrentUser.DeleteSubKeyTree(UninstallKey);
+            Installer.Register(InstallScope.Machine, dir);
+            Assert.Equal(dir, Installer.FindInstalled(out scope));
+            Assert.Equal(InstallScope.Machine, scope);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallKey);
 
             // Dossier d'un autre nom, chemin avec un guillemet, dossier sans Oblivio.exe
             string other = Path.Combine(root, "Autre");
