@@ -2,14 +2,13 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using TalsaLor;
 using Xunit;
 
 namespace TalsaLor.Tests
 {
     /// <summary>
     /// Le moteur tel que SetupUi l'appelle, sous Mono : fichiers dans un dossier temporaire, registre émulé
-    /// de Mono (HKCU). Les clés, valeurs et dossiers créés sont retirés à la fin de chaque test.
+    /// de Mono (HKCU, et HKLM pour une copie pour tous les utilisateurs). Les clés, valeurs et dossiers créés sont retirés à la fin de chaque test.
     /// </summary>
     public sealed class InstallerTests : IDisposable
     {
